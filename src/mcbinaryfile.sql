@@ -1,0 +1,1 @@
+CREATE TABLE mcbinaryfile ([idkey] uniqueidentifier PRIMARY KEY, [linkkey] uniqueidentifier, [filename] char(60), [file] image);
