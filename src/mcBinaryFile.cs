@@ -24,9 +24,11 @@ namespace mcDataObject
 		{
 			// Writing under this source requires that it be registered in the event log or that
 			// the caller may create it.
-			System.Diagnostics.EventLog Log = new System.Diagnostics.EventLog();
-			Log.Source = "mcBinaryFile";
-			Log.WriteEntry(str, type);
+			using (System.Diagnostics.EventLog Log = new System.Diagnostics.EventLog())
+			{
+				Log.Source = "mcBinaryFile";
+				Log.WriteEntry(str, type);
+			}
 		}
 
 		/// <summary>
@@ -44,14 +46,17 @@ namespace mcDataObject
 
 			// Read the file stream
 			System.Data.SqlTypes.SqlBinary binaryvalue = null;
-			System.Guid linkkeyval = new Guid(linkkey);
-			// An empty idkey means a new row under a fresh Guid; any other value must parse as a
-			// Guid and names an existing row to overwrite.
-			System.Guid idkeyval = (idkey.CompareTo("") == 0) ? System.Guid.NewGuid() : new Guid(idkey);
+			System.Guid linkkeyval = System.Guid.Empty;
+			System.Guid idkeyval = System.Guid.Empty;
+			System.IO.Stream s = null;
 
 			try 
 			{
-				System.IO.Stream s = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+				linkkeyval = new Guid(linkkey);
+				// An empty idkey means a new row under a fresh Guid; any other value must parse as a
+				// Guid and names an existing row to overwrite.
+				idkeyval = (idkey.CompareTo("") == 0) ? System.Guid.NewGuid() : new Guid(idkey);
+				s = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 				// The cast to int means files of 2 GB or more cannot be read into one buffer.
 				byte[] downloaddata = new byte[(int)s.Length];
 				int fileLength = (int)s.Length;
@@ -67,13 +72,17 @@ namespace mcDataObject
 					fileLength -= bytesRead;
 				}
 				binaryvalue = new System.Data.SqlTypes.SqlBinary(downloaddata);
-				s.Close();
 			} 
 			catch (Exception ex) 
 			{
 				AddLog("Error in trying to read file: " + ex.ToString(), System.Diagnostics.EventLogEntryType.Error);
 				cErrorMsg = "Unable to read file: " + ex.ToString();
 				success = 0;
+			}
+			finally
+			{
+				if (s != null)
+					s.Close();
 			}
 
 			// Store the data into the database
@@ -106,7 +115,8 @@ namespace mcDataObject
 					else
 						storefile.CommandText = "UPDATE mcbinaryfile SET [file]=@file WHERE [idkey]=@idkey";
 					con.Open();
-					storefile.ExecuteNonQuery();
+					if (storefile.ExecuteNonQuery() == 0)
+						throw new Exception("No row has idkey " + idkey + ".");
 					success = 1;
 				}
 				catch (Exception ex)
