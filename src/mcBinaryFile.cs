@@ -169,9 +169,11 @@ namespace mcDataObject
 				getfile.Parameters["@idkey"].Value = guidstr;
 
 				con.Open();
-				// ExecuteScalar returns null when no row matches, so fileContent.Length then
-				// throws and the outer catch reports it as a SQL failure.
+				// ExecuteScalar returns null when no row matches; the outer catch reports it as a
+				// SQL failure before cSaveAs is touched.
 				byte[] fileContent = (byte[]) getfile.ExecuteScalar();
+				if (fileContent == null)
+					throw new Exception("No row has idkey " + guidstr + ".");
 				
 				System.IO.FileStream saveFile = null;
 

@@ -67,6 +67,7 @@ public class BinaryFileTests
 		Assert.StartsWith("Unable to read file", binaryfile.cErrorMsg);
 		binaryfile.cSaveAs = Path.GetTempFileName();
 		Assert.False(binaryfile.ViewFile(Guid.NewGuid().ToString()));
+		Assert.StartsWith("Unable to execute SQL request", binaryfile.cErrorMsg);
 		binaryfile.cSQLPath = "Server=127.0.0.1,1;Connect Timeout=1";
 		Assert.Equal("", Store(binaryfile, new byte[] { 1 }, ""));
 		Assert.StartsWith("Unable to execute SQL request", binaryfile.cErrorMsg);
